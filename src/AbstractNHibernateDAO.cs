@@ -86,12 +86,20 @@ namespace VALLABEX.Framework.Data
         }
 
         /// <summary>
-        /// 获取所有持久化实体列表（排序暂不确定，无orderby，但结果稳定）
+        /// 获取一页持久化实体列表，按给定的orders排序
         /// </summary>
         public IList<T> FindAll(int firstResult, int numberOfResults, params Order[] orders)
         {
-            return NHibernateTemplate.CurrentSession.CreateCriteria<T>().SetFirstResult(firstResult).SetMaxResults(
-                numberOfResults).List<T>();
+            ICriteria criteria = NHibernateTemplate.CurrentSession.CreateCriteria<T>();
+            if (orders != null)
+            {
+                foreach (Order od in orders)
+                {
+                    criteria.AddOrder(od);
+                }
+            }
+
+            return criteria.SetFirstResult(firstResult).SetMaxResults(numberOfResults).List<T>();
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace VALLABEX.Framework.Data
             }
             // Throws if the entity is not tracked by this session, because entry is then null.
             var original = entry.LoadedState;
-            var currentState = persister.GetPropertyValues(entity, sessionImp.EntityMode);
+            var currentState = persister.GetPropertyValues(entity);
             var props = persister.FindDirty(currentState, original, entity, sessionImp);
             // FindDirty returns null when nothing differs, so any non-null result counts as
             // changed.
@@ -51,7 +51,7 @@ namespace VALLABEX.Framework.Data
                 entry = sessionImp.PersistenceContext.GetEntry(unproxiedEntity);
             }
             var original = entry.LoadedState;
-            var currentState = persister.GetPropertyValues(entity, sessionImp.EntityMode);
+            var currentState = persister.GetPropertyValues(entity);
             var props = persister.FindDirty(currentState, original, entity, sessionImp);
             // An unknown property name gives index -1, which is never among the dirty indexes, so
             // the result is false.
@@ -74,7 +74,7 @@ namespace VALLABEX.Framework.Data
                 entry = sessionImp.PersistenceContext.GetEntry(unproxiedEntity);
             }
             var original = entry.LoadedState;
-            var currentState = persister.GetPropertyValues(entity, sessionImp.EntityMode);
+            var currentState = persister.GetPropertyValues(entity);
             var props = persister.FindDirty(currentState, original, entity, sessionImp);
             var index = Array.IndexOf(persister.PropertyNames, propertyName);
             var hasChanged = props != null && (Array.IndexOf(props, index) != -1);
