@@ -22,6 +22,11 @@ namespace VALLABEX.Framework.Data.Tests
 
         public NHibernateTests()
         {
+            DeleteAllItems();
+        }
+
+        internal static void DeleteAllItems()
+        {
             NHibernateTemplate.CloseSession();
             NHibernateTemplate.CurrentSession.CreateQuery("delete from Item").ExecuteUpdate();
             NHibernateTemplate.CloseSession();
