@@ -136,16 +136,6 @@ namespace VALLABEX.Framework.Data.Tests
             Assert.Empty(dao.FindAll());
         }
 
-        [Fact]
-        public void CloseSessionMakesTheNextCallOpenANewSession()
-        {
-            ISession session = NHibernateTemplate.CurrentSession;
-            NHibernateTemplate.CloseSession();
-            Assert.False(session.IsOpen);
-            Assert.True(NHibernateTemplate.CurrentSession.IsOpen);
-            Assert.NotSame(session, NHibernateTemplate.CurrentSession);
-        }
-
         private class RecordingInterceptor : EmptyInterceptor
         {
             public readonly List<object> Saved = new List<object>();

@@ -53,6 +53,7 @@ namespace VALLABEX.Framework.Data.Tests
         {
             helper.ReCreateTableAndImportData(Table("Goods", new object[] { 1, 2.5, "pen" }, new object[] { 2, 0.25, null }, new object[] { 3, 10.0, "ink" }));
             DataTable result = helper.ProcessQuery("SELECT Id, Price, Name FROM Goods ORDER BY Id");
+            Assert.True(File.Exists(DbPath));
 
             Assert.Equal(3, result.Rows.Count);
             Assert.Equal(new object[] { 1L, 2.5, "pen" }, result.Rows[0].ItemArray);
