@@ -45,7 +45,6 @@ typedef struct {
     Diag diag;
     Dbc *dbc;
     unsigned char *file;
-    long fileSize;
     int fieldCount;
     Field *fields;
     long recordCount;
@@ -77,29 +76,26 @@ static void clearDiag(Diag *diag)
     diag->state[0] = 0;
 }
 
-/* Copies text into an ODBC string buffer of max bytes; the length is the whole text's. */
-static SQLRETURN putString(Diag *diag, const char *text, SQLPOINTER buffer, SQLLEN max, SQLLEN *length)
+static SQLRETURN warnTruncated(Diag *diag)
 {
-    SQLLEN size = (SQLLEN)strlen(text);
-    if (length) *length = size;
-    if (!buffer || max <= 0) return size ? SQL_SUCCESS_WITH_INFO : SQL_SUCCESS;
-    if (size < max) {
-        memcpy(buffer, text, size + 1);
-        return SQL_SUCCESS;
-    }
-    memcpy(buffer, text, max - 1);
-    ((char *)buffer)[max - 1] = 0;
     strcpy(diag->state, "01004");
     strcpy(diag->message, "[dBase stand-in]String data, right truncated");
     return SQL_SUCCESS_WITH_INFO;
 }
 
+/* Copies text into an ODBC string buffer of max bytes; the length is the whole text's. */
 static SQLRETURN putShortString(Diag *diag, const char *text, SQLPOINTER buffer, SQLSMALLINT max, SQLSMALLINT *length)
 {
-    SQLLEN full;
-    SQLRETURN rc = putString(diag, text, buffer, max, &full);
-    if (length) *length = (SQLSMALLINT)full;
-    return rc;
+    size_t size = strlen(text);
+    if (length) *length = (SQLSMALLINT)size;
+    if (!buffer || max <= 0) return size ? SQL_SUCCESS_WITH_INFO : SQL_SUCCESS;
+    if (size < (size_t)max) {
+        memcpy(buffer, text, size + 1);
+        return SQL_SUCCESS;
+    }
+    memcpy(buffer, text, max - 1);
+    ((char *)buffer)[max - 1] = 0;
+    return warnTruncated(diag);
 }
 
 SQLRETURN SQL_API SQLAllocHandle(SQLSMALLINT type, SQLHANDLE input, SQLHANDLE *output)
@@ -226,16 +222,17 @@ static SQLRETURN openTable(Stmt *stmt, const char *name)
 {
     char path[8192];
     FILE *file;
+    long fileSize;
     int i, offset = 1;
     if (name[0] == '/') snprintf(path, sizeof path, "%s", name);
     else snprintf(path, sizeof path, "%s/%s", stmt->dbc->dbq, name);
     file = fopen(path, "rb");
     if (!file) return fail(&stmt->diag, "42S02", "The .dbf file can't be opened");
     fseek(file, 0, SEEK_END);
-    stmt->fileSize = ftell(file);
+    fileSize = ftell(file);
     rewind(file);
-    stmt->file = malloc(stmt->fileSize > 0 ? stmt->fileSize : 1);
-    if (stmt->fileSize < 32 || fread(stmt->file, 1, stmt->fileSize, file) != (size_t)stmt->fileSize) {
+    stmt->file = malloc(fileSize > 0 ? fileSize : 1);
+    if (fileSize < 32 || fread(stmt->file, 1, fileSize, file) != (size_t)fileSize) {
         fclose(file);
         return fail(&stmt->diag, "HY000", "The .dbf file is too short");
     }
@@ -243,10 +240,10 @@ static SQLRETURN openTable(Stmt *stmt, const char *name)
     stmt->recordCount = readLittleEndian(stmt->file + 4, 4);
     stmt->headerLength = readLittleEndian(stmt->file + 8, 2);
     stmt->recordLength = readLittleEndian(stmt->file + 10, 2);
-    if (stmt->headerLength > stmt->fileSize || stmt->recordLength < 1)
+    if (stmt->headerLength > fileSize || stmt->recordLength < 1)
         return fail(&stmt->diag, "HY000", "The .dbf header is not valid");
-    if (stmt->recordCount > (stmt->fileSize - stmt->headerLength) / stmt->recordLength)
-        stmt->recordCount = (stmt->fileSize - stmt->headerLength) / stmt->recordLength;
+    if (stmt->recordCount > (fileSize - stmt->headerLength) / stmt->recordLength)
+        stmt->recordCount = (fileSize - stmt->headerLength) / stmt->recordLength;
     stmt->fields = calloc((stmt->headerLength - 32) / 32 + 1, sizeof(Field));
     for (i = 32; i + 32 <= stmt->headerLength && stmt->file[i] != 0x0D; i += 32) {
         const unsigned char *descriptor = stmt->file + i;
@@ -432,12 +429,7 @@ static SQLRETURN putPart(Stmt *stmt, const char *text, SQLPOINTER buffer, SQLLEN
     for (i = 0; i < fits; i++) ((SQLWCHAR *)buffer)[i] = (unsigned char)text[stmt->getDataOffset + i];
     ((SQLWCHAR *)buffer)[fits] = 0;
     stmt->getDataOffset += fits > 0 ? fits : (left == 0 ? 1 : 0);
-    if (fits < left) {
-        strcpy(stmt->diag.state, "01004");
-        strcpy(stmt->diag.message, "[dBase stand-in]String data, right truncated");
-        return SQL_SUCCESS_WITH_INFO;
-    }
-    return SQL_SUCCESS;
+    return fits < left ? warnTruncated(&stmt->diag) : SQL_SUCCESS;
 }
 
 SQLRETURN SQL_API SQLGetData(SQLHSTMT handle, SQLUSMALLINT number, SQLSMALLINT target, SQLPOINTER buffer,
