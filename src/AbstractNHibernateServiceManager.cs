@@ -155,6 +155,8 @@ namespace VALLABEX.Framework.Data
             try
             {
                 T result = base.FindById(id);
+                // Load may give an uninitialised proxy, so it is filled before the session closes.
+                NHibernateUtil.Initialize(result);
                 return result;
             }
             catch (Exception ex)
