@@ -167,20 +167,24 @@ namespace VALLABEX.Framework.Data
 
         private NHibernate.ISessionFactory GetSessionFactoryFor(string sessionFactoryConfigPath)
         {
-            ISessionFactory sessionFactory = (ISessionFactory)sessionFactories[sessionFactoryConfigPath];
-
-            if (sessionFactory == null)
+            // One thread at a time looks up or builds a factory, so a path gets only one.
+            lock (sessionFactories)
             {
-                // Built once per path and cached in sessionFactories below.
-                Configuration cfg = GetOrCreateConfiguration(sessionFactoryConfigPath);
-                sessionFactory = cfg.BuildSessionFactory();
+                ISessionFactory sessionFactory = (ISessionFactory)sessionFactories[sessionFactoryConfigPath];
 
-                if (sessionFactory == null) throw new InvalidOperationException("cfg.BuildSessionFactory() returned null.");
+                if (sessionFactory == null)
+                {
+                    // Built once per path and cached in sessionFactories below.
+                    Configuration cfg = GetOrCreateConfiguration(sessionFactoryConfigPath);
+                    sessionFactory = cfg.BuildSessionFactory();
 
-                sessionFactories.Add(sessionFactoryConfigPath, sessionFactory);
+                    if (sessionFactory == null) throw new InvalidOperationException("cfg.BuildSessionFactory() returned null.");
+
+                    sessionFactories.Add(sessionFactoryConfigPath, sessionFactory);
+                }
+
+                return sessionFactory;
             }
-
-            return sessionFactory;
         }
 
         /// <summary>
@@ -190,28 +194,33 @@ namespace VALLABEX.Framework.Data
         /// <returns>Configuration</returns>
         protected internal Configuration GetOrCreateConfiguration(string sessionFactoryConfigPath)
         {
-            // Only the first call reads a file. Every later path reuses that same Configuration,
-            // so all factories share its settings.
-            if (Configuration == null)
+            // Same lock as GetSessionFactoryFor, so no thread reads the configuration while another
+            // fills it.
+            lock (sessionFactories)
             {
-                Configuration = new Configuration();
-
-                string sessionConfigFilePath = sessionFactoryConfigPath;
-                if (IsInWebContext())    // in web application环境下
+                // Only the first call reads a file. Every later path reuses that same Configuration,
+                // so all factories share its settings.
+                if (Configuration == null)
                 {
-                    string applicationPath = HttpContext.Current.Request.ApplicationPath;
-                    string rootPath = HttpContext.Current.Server.MapPath(applicationPath);
-                    // In a web application the path is taken relative to the application's root
-                    // folder.
-                    sessionConfigFilePath = Path.Combine(rootPath, sessionFactoryConfigPath);
+                    Configuration = new Configuration();
+
+                    string sessionConfigFilePath = sessionFactoryConfigPath;
+                    if (IsInWebContext())    // in web application环境下
+                    {
+                        string applicationPath = HttpContext.Current.Request.ApplicationPath;
+                        string rootPath = HttpContext.Current.Server.MapPath(applicationPath);
+                        // In a web application the path is taken relative to the application's root
+                        // folder.
+                        sessionConfigFilePath = Path.Combine(rootPath, sessionFactoryConfigPath);
+                    }
+
+                    NHibernate.Cfg.Environment.UseReflectionOptimizer = false;
+
+                    Configuration.Configure(sessionConfigFilePath);
+                    Configuration.SetProperty("use_reflection_optimizer", "False");
                 }
-
-                NHibernate.Cfg.Environment.UseReflectionOptimizer = false;
-
-                Configuration.Configure(sessionConfigFilePath);
-                Configuration.SetProperty("use_reflection_optimizer", "False");
+                return Configuration;
             }
-            return Configuration;
         }
 
         public void RegisterInterceptorOn(string sessionFactoryConfigPath, IInterceptor interceptor)
