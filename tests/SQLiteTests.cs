@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -77,11 +78,11 @@ namespace VALLABEX.Framework.Data.Tests
         }
 
         [Fact]
-        public void AFailingRowRollsBackTheWholeImport()
+        public void AFailingRowRollsBackTheWholeImportAndThrows()
         {
             helper.ReCreateTableAndImportData(Table("Goods"));
             helper.ProcessQuery("CREATE UNIQUE INDEX GoodsId ON Goods (Id)");
-            helper.ImportData(Table("Goods", new object[] { 1, 1.0, "a" }, new object[] { 2, 2.0, "b" }, new object[] { 1, 3.0, "c" }));
+            Assert.Throws<SQLiteException>(() => helper.ImportData(Table("Goods", new object[] { 1, 1.0, "a" }, new object[] { 2, 2.0, "b" }, new object[] { 1, 3.0, "c" })));
 
             Assert.Empty(helper.ProcessQuery("SELECT * FROM Goods").Rows);
             helper.ImportData(Table("Goods", new object[] { 1, 1.0, "a" }));

@@ -4,6 +4,7 @@ namespace VALLABEX.Framework.Data.SqLite
     using System.Collections;
     using System.Data;
     using System.IO;
+    using System.Runtime.ExceptionServices;
     using System.Data.SQLite;
     using System.Text;
 
@@ -151,12 +152,13 @@ namespace VALLABEX.Framework.Data.SqLite
                     }
                     catch (Exception moe)
                     {
-                        // Any failing row rolls back every row of this import. The exception isn't
-                        // rethrown, so the caller gets no error and the table stays as created.
+                        // Any failing row rolls back every row of this import, and the error goes on
+                        // to the caller.
                         moe.Message.ToString();
 
                         isRollbacked = true;
                         mytransaction.Rollback();
+                        throw;
                     }
 
                     // Commit only when nothing was rolled back, since a transaction cannot be
@@ -208,11 +210,19 @@ namespace VALLABEX.Framework.Data.SqLite
                     {
                         createViewCommand.ExecuteNonQuery();
                     }
-                    catch
+                    catch (Exception createError)
                     {
                         createViewCommand.CommandText = createViewCommand.CommandText.Replace(
                   "CREATE VIEW", "ALTER VIEW");
-                        createViewCommand.ExecuteNonQuery();
+                        try
+                        {
+                            createViewCommand.ExecuteNonQuery();
+                        }
+                        catch
+                        {
+                            // SQLite has no ALTER VIEW, so the caller gets the CREATE VIEW error.
+                            ExceptionDispatchInfo.Capture(createError).Throw();
+                        }
                     }
                 }
             }
