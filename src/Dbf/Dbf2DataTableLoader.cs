@@ -17,23 +17,28 @@ namespace VALLABEX.Framework.Data.Dbf
             // it as a table.
             string connectionString = string.Format("Driver={{Microsoft dBase Driver (*.dbf)}};DBQ={0}", dbq);
             var connection = new OdbcConnection(connectionString);
-            connection.Open();
-
-            OdbcCommand command = connection.CreateCommand();
-            using (var commandBuilder = new OdbcCommandBuilder())
+            try
             {
-                // QuoteIdentifier wraps the path in the driver's quote characters so spaces or
-                // dots don't split the name.
-                command.CommandText = "SELECT * FROM " + commandBuilder.QuoteIdentifier(dbfFullPath, connection);
+                connection.Open();
+
+                OdbcCommand command = connection.CreateCommand();
+                using (var commandBuilder = new OdbcCommandBuilder())
+                {
+                    // QuoteIdentifier wraps the path in the driver's quote characters so spaces or
+                    // dots don't split the name.
+                    command.CommandText = "SELECT * FROM " + commandBuilder.QuoteIdentifier(dbfFullPath, connection);
+                }
+
+                var dataTable = new DataTable();
+                // Load reads every row before the connection is closed below, as it is when a step
+                // fails.
+                dataTable.Load(command.ExecuteReader());
+                return dataTable;
             }
-
-            var dataTable = new DataTable();
-            // Load reads every row before the connection is closed below.
-            dataTable.Load(command.ExecuteReader());
-
-            connection.Close();
-
-            return dataTable;
+            finally
+            {
+                connection.Close();
+            }
         }
     }
 }

@@ -21,18 +21,24 @@ namespace VALLABEX.Framework.Data.SqLite
 
         public void CreateTableAndImportData(string selectClause, string tableName)
         {
-            IDbCommand selectCommand = NHibernateTemplate.CurrentSession.Connection.CreateCommand();
-            selectCommand.CommandText = selectClause;
-            var table = new DataTable {TableName = tableName};
-            table.Load(selectCommand.ExecuteReader());
+            try
+            {
+                IDbCommand selectCommand = NHibernateTemplate.CurrentSession.Connection.CreateCommand();
+                selectCommand.CommandText = selectClause;
+                var table = new DataTable {TableName = tableName};
+                table.Load(selectCommand.ExecuteReader());
 
-            // The loaded table keeps the name given by the caller, so that name becomes the SQLite
-            // table name.
-            var helper = new SQLiteHelper(sqliteDbName);
-            helper.ReCreateTableAndImportData(table);
-            // Closes the thread's session once the copy is done, so a caller's open session, and
-            // any transaction on it, does not outlive this call.
-            NHibernateTemplate.CloseSession();
+                // The loaded table keeps the name given by the caller, so that name becomes the SQLite
+                // table name.
+                var helper = new SQLiteHelper(sqliteDbName);
+                helper.ReCreateTableAndImportData(table);
+            }
+            finally
+            {
+                // Closes the thread's session once the copy is done or has failed, so a caller's
+                // open session, and any transaction on it, does not outlive this call.
+                NHibernateTemplate.CloseSession();
+            }
         }
     }
 }
