@@ -53,12 +53,12 @@ namespace VALLABEX.Framework.Data.SqLite
         {
             // Only DropAndCreateTable switches to New=True for a missing file. Here the file is
             // opened with New=False.
-            using (var sQliteConnection = new SQLiteConnection("Data Source="
+            using (var sqliteConnection = new SQLiteConnection("Data Source="
                 + GetAppPathWithDirectorySeparatorChar() + this.sqliteDbName
                 + ";New=False;Version=3;UTF8Encoding=True;"))
             {
-                sQliteConnection.Open();
-                using (var sqliteCommand = sQliteConnection.CreateCommand())
+                sqliteConnection.Open();
+                using (var sqliteCommand = sqliteConnection.CreateCommand())
                 {
                     sqliteCommand.CommandText = query;
                     using (var da = new SQLiteDataAdapter())
@@ -92,39 +92,28 @@ namespace VALLABEX.Framework.Data.SqLite
                 dataTypes[column.Ordinal] = column.DataType;
             }
 
-            using (var sQliteConnection = new SQLiteConnection("Data Source="
+            using (var sqliteConnection = new SQLiteConnection("Data Source="
                 + GetAppPathWithDirectorySeparatorChar() + this.sqliteDbName
                 + ";New=False;Version=3;UTF8Encoding=True;"))
             {
-                sQliteConnection.Open();
+                sqliteConnection.Open();
 
-                using (SQLiteTransaction mytransaction = sQliteConnection.BeginTransaction())
+                using (SQLiteTransaction mytransaction = sqliteConnection.BeginTransaction())
                 {
-                    bool isRollbacked = false;
-
                     try
                     {
-                        // indexs maps each position to itself, so dataTypes is looked up by the
-                        // same ordinal as the row value.
-                        var indexs = new ArrayList(32);
-
-                        for (int index = 0; index < parameters.Length; index++)
-                        {
-                            indexs.Add(index);
-                        }
-
                         foreach (DataRow dataRow in dataTable.Rows)
                         {
                             // A new command is made for each row, and every parameter is created
                             // again from that row's values.
-                            using (SQLiteCommand mycommand = sQliteConnection.CreateCommand())
+                            using (SQLiteCommand mycommand = sqliteConnection.CreateCommand())
                             {
                                 for (int i = 0; i < parameters.Length; i++)
                                 {
                                     SQLiteParameter para = mycommand.CreateParameter();
                                     para.ParameterName = parameters[i];
 
-                                    var type = (Type)dataTypes[indexs[i]];
+                                    var type = (Type)dataTypes[i];
                                     object value = dataRow[i];
 
                                     if (type.Name == "Single" || type.Name == "Double" || type.Name == "Decimal")
@@ -150,23 +139,15 @@ namespace VALLABEX.Framework.Data.SqLite
                             }
                         }
                     }
-                    catch (Exception moe)
+                    catch (Exception)
                     {
                         // Any failing row rolls back every row of this import, and the error goes on
                         // to the caller.
-                        moe.Message.ToString();
-
-                        isRollbacked = true;
                         mytransaction.Rollback();
                         throw;
                     }
 
-                    // Commit only when nothing was rolled back, since a transaction cannot be
-                    // ended twice.
-                    if (!isRollbacked)
-                    {
-                        mytransaction.Commit();
-                    }
+                    mytransaction.Commit();
                 }
             }
         }
@@ -182,12 +163,12 @@ namespace VALLABEX.Framework.Data.SqLite
             string quotedViewName = QuoteIdentifier(viewName);
             viewBuilder.Append("CREATE VIEW ").Append(quotedViewName).Append(" AS ").Append(query);
 
-            using (var sQliteConnection = new SQLiteConnection("Data Source="
+            using (var sqliteConnection = new SQLiteConnection("Data Source="
                 + GetAppPathWithDirectorySeparatorChar() + this.sqliteDbName
                 + ";New=False;Version=3;UTF8Encoding=True;"))
             {
-                sQliteConnection.Open();
-                using (var dropViewCommand = sQliteConnection.CreateCommand())
+                sqliteConnection.Open();
+                using (var dropViewCommand = sqliteConnection.CreateCommand())
                 {
                     // Dropping first lets the view be redefined. A failed drop, as when the view
                     // doesn't exist yet, is ignored.
@@ -202,7 +183,7 @@ namespace VALLABEX.Framework.Data.SqLite
                     }
                 }
 
-                using (var createViewCommand = sQliteConnection.CreateCommand())
+                using (var createViewCommand = sqliteConnection.CreateCommand())
                 {
                     createViewCommand.CommandText = viewBuilder.ToString();
 
@@ -356,18 +337,18 @@ namespace VALLABEX.Framework.Data.SqLite
 
         private void DropAndCreateTable(string script, string dropScript)
         {
-            using (var sQliteConnection = new SQLiteConnection("Data Source=" + GetAppPathWithDirectorySeparatorChar() + this.sqliteDbName
+            using (var sqliteConnection = new SQLiteConnection("Data Source=" + GetAppPathWithDirectorySeparatorChar() + this.sqliteDbName
                 + ";New=False;Version=3;UTF8Encoding=True;"))
             {
                 // A missing file switches the connection to New=True before it is opened.
                 if (!File.Exists(GetAppPathWithDirectorySeparatorChar() + this.sqliteDbName))
                 {
-                    sQliteConnection.ConnectionString = "Data Source=" + GetAppPathWithDirectorySeparatorChar() + this.sqliteDbName
+                    sqliteConnection.ConnectionString = "Data Source=" + GetAppPathWithDirectorySeparatorChar() + this.sqliteDbName
                         + ";New=True;Version=3;UTF8Encoding=True;";
                 }
 
-                sQliteConnection.Open();
-                using (SQLiteCommand dropCommand = sQliteConnection.CreateCommand())
+                sqliteConnection.Open();
+                using (SQLiteCommand dropCommand = sqliteConnection.CreateCommand())
                 {
                     dropCommand.CommandText = dropScript;
                     try
@@ -376,19 +357,17 @@ namespace VALLABEX.Framework.Data.SqLite
                         // That failure is ignored.
                         dropCommand.ExecuteNonQuery();
                     }
-                    catch (Exception excrream)
+                    catch (Exception)
                     {
-                        excrream.Message.ToString();
-
                         // do nothing
                     }
                 }
 
                 // Only the CREATE runs in this transaction. A failure here propagates and the old
                 // table stays dropped.
-                using (SQLiteTransaction mytransaction = sQliteConnection.BeginTransaction())
+                using (SQLiteTransaction mytransaction = sqliteConnection.BeginTransaction())
                 {
-                    using (SQLiteCommand mycommand = sQliteConnection.CreateCommand())
+                    using (SQLiteCommand mycommand = sqliteConnection.CreateCommand())
                     {
                         mycommand.CommandText = script;
                         mycommand.ExecuteNonQuery();
