@@ -1,6 +1,5 @@
 using System;
 using NHibernate;
-using NHibernate.Engine;
 using NHibernate.Proxy;
 
 namespace VALLABEX.Framework.Data
@@ -16,8 +15,7 @@ namespace VALLABEX.Framework.Data
             // The persister is looked up by the real mapped class, so a lazy proxy does not give
             // its generated proxy type.
             var entityFullName = NHibernateProxyHelper.GuessClass(entity).FullName;
-            var sessionImp = (ISessionImplementor)session.GetSessionImplementation();
-            var persistenceContext = sessionImp.PersistenceContext;
+            var sessionImp = session.GetSessionImplementation();
             var persister = sessionImp.Factory.GetEntityPersister(entityFullName);
             var nhibernateProxy = entity as INHibernateProxy;
             var entry = sessionImp.PersistenceContext.GetEntry(entity);
@@ -40,8 +38,7 @@ namespace VALLABEX.Framework.Data
         public static bool IsDirtyProperty(this ISession session, object entity, string propertyName)
         {
             var entityFullName = NHibernateProxyHelper.GuessClass(entity).FullName;
-            var sessionImp = (ISessionImplementor) session.GetSessionImplementation();
-            var persistenceContext = sessionImp.PersistenceContext;
+            var sessionImp = session.GetSessionImplementation();
             var persister = sessionImp.Factory.GetEntityPersister(entityFullName);
             var nhibernateProxy = entity as INHibernateProxy;
             var entry = sessionImp.PersistenceContext.GetEntry(entity);
@@ -63,8 +60,7 @@ namespace VALLABEX.Framework.Data
         public static object GetOriginalEntityProperty(this ISession session, object entity, string propertyName)
         {
             var entityFullName = NHibernateProxyHelper.GuessClass(entity).FullName;
-            var sessionImp = (ISessionImplementor) session.GetSessionImplementation();
-            var persistenceContext = sessionImp.PersistenceContext;
+            var sessionImp = session.GetSessionImplementation();
             var persister = sessionImp.Factory.GetEntityPersister(entityFullName);
             var nhibernateProxy = entity as INHibernateProxy;
             var entry = sessionImp.PersistenceContext.GetEntry(entity);
