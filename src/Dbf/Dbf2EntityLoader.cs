@@ -120,9 +120,8 @@ namespace VALLABEX.Framework.Data.Dbf
                         pi.SetValue(entity, destValue, null);
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    ex.ToString();
                 }
 
                 columnIndex++;
@@ -135,14 +134,12 @@ namespace VALLABEX.Framework.Data.Dbf
         {
             // The text's bytes under EncodingFrom are read back as EncodingTo, so characters
             // decoded with the wrong code page are reinterpreted.
-            string encodedString = this.encodingTo.GetString(this.encodingFrom.GetBytes(original));
-            return encodedString;
+            return this.encodingTo.GetString(this.encodingFrom.GetBytes(original));
         }
 
         private string EncodeForward(string original)
         {
-            string encodedString = this.encodingFrom.GetString(this.encodingTo.GetBytes(original));
-            return encodedString;
+            return this.encodingFrom.GetString(this.encodingTo.GetBytes(original));
         }
     }
 }
