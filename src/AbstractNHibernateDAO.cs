@@ -37,9 +37,9 @@ namespace VALLABEX.Framework.Data
             // A null or empty list does nothing.
             if (entityList != null && entityList.Count > 0)
             {
-                foreach (T _Entity in entityList)
+                foreach (T entity in entityList)
                 {
-                    NHibernateTemplate.CurrentSession.SaveOrUpdate(_Entity);
+                    NHibernateTemplate.CurrentSession.SaveOrUpdate(entity);
                 }
             }
         }
@@ -65,9 +65,9 @@ namespace VALLABEX.Framework.Data
         {
             if (entityList != null && entityList.Count > 0)
             {
-                foreach (T _Entity in entityList)
+                foreach (T entity in entityList)
                 {
-                    NHibernateTemplate.CurrentSession.Delete(_Entity);
+                    NHibernateTemplate.CurrentSession.Delete(entity);
                 }
             }
         }
@@ -93,9 +93,9 @@ namespace VALLABEX.Framework.Data
             ICriteria criteria = NHibernateTemplate.CurrentSession.CreateCriteria<T>();
             if (orders != null)
             {
-                foreach (Order od in orders)
+                foreach (Order order in orders)
                 {
-                    criteria.AddOrder(od);
+                    criteria.AddOrder(order);
                 }
             }
 
@@ -142,11 +142,11 @@ namespace VALLABEX.Framework.Data
         {
             if (orders != null)
             {
-                foreach (Order od in orders)
+                foreach (Order order in orders)
                 {
                     // AddOrder changes the caller's criteria, so passing the same criteria again
                     // appends these orders a second time.
-                    criteria.AddOrder(od);
+                    criteria.AddOrder(order);
                 }
             }
 

@@ -132,8 +132,7 @@ namespace VALLABEX.Framework.Data
             {
                 // Reads open no transaction but still close the session when they end, whether
                 // they return or throw.
-                var result = base.FindAll();
-                return result;
+                return base.FindAll();
             }
             catch (Exception ex)
             {
