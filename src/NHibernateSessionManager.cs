@@ -138,7 +138,6 @@ namespace VALLABEX.Framework.Data
 
         public string ChangeConnectionStringPwd(string originalConnectionString)
         {
-            string changedConnectionString;
             // The match is case-sensitive: "password" in lower case is not found and the string
             // comes back unchanged.
             int passwordBegin = originalConnectionString.IndexOf("Password");
@@ -158,9 +157,7 @@ namespace VALLABEX.Framework.Data
             // Replace hits every occurrence of that substring.
             int passwordLength = passwordEnd - passwordBegin;
             string originalPassword = originalConnectionString.Substring(passwordBegin, passwordLength);
-            changedConnectionString = originalConnectionString.Replace(originalPassword, "Password=PASSWORD_PLACEHOLDER");
-
-            return changedConnectionString;
+            return originalConnectionString.Replace(originalPassword, "Password=" + DefaultPassword);
         }
 
         #endregion Properties
