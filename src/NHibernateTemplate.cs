@@ -38,12 +38,12 @@ namespace VALLABEX.Framework.Data
 
         private static readonly ILog log = LogManager.GetLogger(typeof(NHibernateTemplate));
 
-        private const string SESSION_FACTORY_CONGIG_KEY = "hibernate.cfg.xml";
+        private const string SESSION_FACTORY_CONFIG_KEY = "hibernate.cfg.xml";
 
         /// <summary>
         /// NHibernate SessionFactory 配置文件名称
         /// </summary>
-        public static string SESSION_FACTORY_CONGIG { get { return SESSION_FACTORY_CONGIG_KEY; } }
+        public static string SESSION_FACTORY_CONGIG { get { return SESSION_FACTORY_CONFIG_KEY; } }
 
         /// <summary>
         /// Retrieves the current Session local to the thread. 
