@@ -9,7 +9,7 @@ using Xunit;
 namespace VALLABEX.Framework.Data.Tests
 {
     /// <summary>
-    /// Jobs 9 and 10: a dBase III file written here is read through ODBC's
+    /// Dbf2DataTableLoader and Dbf2EntityLoader: a dBase III file written here is read through ODBC's
     /// "Microsoft dBase Driver (*.dbf)" (on this machine the stand-in in stubs/dbase-odbc).
     /// </summary>
     public class DbfTests : IDisposable

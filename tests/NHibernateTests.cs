@@ -13,7 +13,8 @@ using Xunit;
 namespace VALLABEX.Framework.Data.Tests
 {
     /// <summary>
-    /// Jobs 1 to 8 against the SQLite database named in hibernate.cfg.xml beside the test assembly.
+    /// Sessions, transactions, the DAO, the service manager and the dirty checks, against the SQLite
+    /// database named in hibernate.cfg.xml beside the test assembly.
     /// Each test starts on an empty Item table with no session open on its thread.
     /// </summary>
     public class NHibernateTests : IDisposable

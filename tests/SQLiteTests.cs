@@ -10,7 +10,7 @@ using Xunit;
 namespace VALLABEX.Framework.Data.Tests
 {
     /// <summary>
-    /// Jobs 11 to 13. The SQLite file sits beside the entry assembly (the test host here), so it
+    /// SQLiteHelper and Oracle2SQLiteImport. The SQLite file sits beside the entry assembly (the test host here), so it
     /// gets a name of the tests' own and is deleted after each test.
     /// </summary>
     public class SQLiteTests : IDisposable
