@@ -30,8 +30,8 @@ namespace VALLABEX.Framework.Data.Dbf
                 }
 
                 var dataTable = new DataTable();
-                // Load reads every row before the connection is closed below, as it is when a step
-                // fails.
+                // Load reads every row before the finally below closes the connection, which it also
+                // does when a step fails.
                 dataTable.Load(command.ExecuteReader());
                 return dataTable;
             }
